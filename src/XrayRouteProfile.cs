@@ -100,7 +100,7 @@ public static class XrayRouteProfile
                     ["inboundTag"] = new JsonArray(inbound),
                     ["outboundTag"] = route.Tag
                 });
-                var vendorRoute = new JsonObject
+                var localOutbound = new JsonObject
                 {
                     ["type"] = "socks",
                     ["tag"] = route.Tag,
@@ -109,14 +109,14 @@ public static class XrayRouteProfile
                 };
                 // An existing outbound with the same tag is replaced in place so its position in
                 // the profile is kept; otherwise the local socks relay entry is appended.
-                var index = source.OfType<JsonObject>().FirstOrDefault(item => Read(item, "tag") == route.Tag);
-                if (index is null)
+                var existing = source.OfType<JsonObject>().FirstOrDefault(item => Read(item, "tag") == route.Tag);
+                if (existing is null)
                 {
-                    source.Add(vendorRoute);
+                    source.Add(localOutbound);
                 }
                 else
                 {
-                    source[source.IndexOf(index)] = vendorRoute;
+                    source[source.IndexOf(existing)] = localOutbound;
                 }
                 // Routes tagged route:RU: are never added to the auto-select group, though they
                 // still join their own country group below.
