@@ -148,7 +148,7 @@ public static class XrayRouteProfile
             var auto = source.OfType<JsonObject>().FirstOrDefault(item => Read(item, "tag").Contains("автоподбор", StringComparison.OrdinalIgnoreCase));
             if (auto is not null)
             {
-                auto["outbounds"] = new JsonArray(routes.Where(route => !route.Tag.StartsWith("route:RU:", StringComparison.Ordinal)).Select(route => (JsonNode?)JsonValue.Create(route.Tag)).ToArray());
+                auto["outbounds"] = new JsonArray(routes.Where(route => !route.Tag.StartsWith("route:RU:", StringComparison.Ordinal)).Select(route => JsonValue.Create(route.Tag)).ToArray());
                 auto.Remove("default");
             }
         }
